@@ -1067,7 +1067,7 @@ sealed class MainForm : Form
     }
     static string AppDir()
     {
-        return Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+        return AppDomain.CurrentDomain.BaseDirectory;
     }
 
     // Secure Boot 开着时 Windows 不允许开测试模式，也装不上自签名驱动。

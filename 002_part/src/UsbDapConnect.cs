@@ -54,7 +54,7 @@ static class UsbDapConnect {
 
         // Status and detach return before the address prompt, so neither needs an IP.
         if (status) {
-            Run(usbip, "port");
+            Console.WriteLine(Run(usbip, "port").Trim());
             Pause();
             return 0;
         }
@@ -168,7 +168,7 @@ static class UsbDapConnect {
     }
 
     static string FindUsbip() {
-        string dir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
         string[] cands = { Path.Combine(dir, "usbip.exe"),
                            Path.Combine(dir, "usbip-win", "usbip.exe"),
                            Path.Combine(dir, "usbip-win", "0.3.6-dev", "usbip.exe"),
@@ -204,7 +204,7 @@ static class UsbDapConnect {
 
     static readonly string IniName = "usbdap_target.txt";
     static string IniPath() {
-        string dir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
         return Path.Combine(dir, IniName);
     }
     static string LoadLastIp() {
