@@ -129,11 +129,11 @@ sealed class Window : IDisposable
         var t = new System.Windows.Forms.Timer { Interval = 200 };
         t.Tick += (s, e) =>
         {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && All(f).Any(c => c.Text.Replace("&", "") == button));
-            if (box == null) return;
+            var pressed = Find(button) as Button;
+            if (pressed == null) return;
             t.Stop();
-            Answered = box.Text;
-            ((Button)All(box).First(c => c.Text.Replace("&", "") == button)).PerformClick();
+            Answered = pressed.FindForm().Text;
+            pressed.PerformClick();
         };
         t.Start();
     }
