@@ -38,6 +38,7 @@ sealed class MainForm : Form
 
     string _usbip;
     bool _busy;
+    volatile bool _watching;
 
     bool _wantConnected;
     bool _present;
@@ -169,7 +170,9 @@ sealed class MainForm : Form
         string ip = (_ip.Text ?? "").Trim();
         if (ip.Length == 0) return;
         if (ip.IndexOfAny(new[] { ' ', '\t', '"' }) >= 0) return;
+        if (_watching) return;
 
+        _watching = true;
         Task.Run(() =>
         {
             bool reach = TcpProbe(ip, 80, 800);
@@ -214,7 +217,7 @@ sealed class MainForm : Form
                 Append("[*] 自动重连 " + ip + " …");
                 StartCaptured("--tcp-port " + Port + " attach -r " + ip + " -b 1-1", new StringBuilder());
             }
-        });
+        }).ContinueWith(t => _watching = false);
     }
 
     static bool PnpPresent()
@@ -516,6 +519,8 @@ sealed class MainForm : Form
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
+            p.Exited += (o, e) => { p.WaitForExit(); p.Dispose(); };
+            p.EnableRaisingEvents = true;
         }
         catch (Exception ex) { Append("[x] 启动 usbip 失败：" + ex.Message); }
     }

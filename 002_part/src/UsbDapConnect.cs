@@ -192,8 +192,9 @@ static class UsbDapConnect {
             psi.RedirectStandardError = true;
             psi.CreateNoWindow = true;
             using (var proc = Process.Start(psi)) {
+                var err = proc.StandardError.ReadToEndAsync();
                 string o = proc.StandardOutput.ReadToEnd();
-                string e = proc.StandardError.ReadToEnd();
+                string e = err.Result;
                 proc.WaitForExit(60000);
                 return o + "\n" + e;
             }
