@@ -59,7 +59,8 @@ public abstract class Harness : IDisposable
         using (var p = Process.Start(psi))
         {
             p.StandardInput.Close();
-            string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            var err = p.StandardError.ReadToEndAsync();
+            string o = p.StandardOutput.ReadToEnd() + err.Result;
             p.WaitForExit();
             code = p.ExitCode;
             return o;
