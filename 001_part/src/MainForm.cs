@@ -102,7 +102,7 @@ sealed class MainForm : Form
         _log.BackColor = Color.White;
         _log.Font = new Font("Consolas", 9F);
         _log.Text =
-            "[i] v14：首次使用会自动装驱动（只弹一次 UAC，管理员权限由本程序自己申请，不必另开 PowerShell）\r\n";
+            "[i] " + AppVersion + "：首次使用会自动装驱动（只弹一次 UAC，管理员权限由本程序自己申请，不必另开 PowerShell）\r\n";
 
         _testLink.Text = "测试模式：检测中…";
         _testLink.Location = new Point(18, 462);
@@ -215,7 +215,7 @@ sealed class MainForm : Form
                 _lastAttach = DateTime.Now;
                 SetState("检测到设备，自动重连…", Color.SteelBlue);
                 Append("[*] 自动重连 " + ip + " …");
-                StartCaptured("--tcp-port " + Port + " attach -r " + ip + " -b 1-1", new StringBuilder());
+                StartCaptured("--tcp-port " + Port + " attach -r " + ip + " -b " + BusId, new StringBuilder());
             }
         }).ContinueWith(t => _watching = false);
     }
@@ -288,7 +288,7 @@ sealed class MainForm : Form
 
             Append("[*] 正在连接 " + ip + " …");
             _lastAttach = DateTime.Now;
-            StartCaptured("--tcp-port " + Port + " attach -r " + ip + " -b 1-1", new StringBuilder());
+            StartCaptured("--tcp-port " + Port + " attach -r " + ip + " -b " + BusId, new StringBuilder());
 
             for (int i = 0; i < 25; i++)
             {
