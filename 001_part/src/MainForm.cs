@@ -410,11 +410,10 @@ sealed class MainForm : Form
             {
                 ClearRebootPending();
                 _tsAtStart = false;
-                Action done = () => { _testLink.Text = "测试模式：已关闭（重启生效）"; };
                 Append("[ok] 已关闭测试模式 —— **重启后生效**");
                 Append("     重启后 USB/IP 不可用；需要时点「连接」会自动开回来。");
                 SetState("测试模式已关闭（重启生效）", Color.SteelBlue);
-                BeginInvoke(done);
+                BeginInvoke(new Action(() => { _testLink.Text = "测试模式：已关闭（重启生效）"; }));
                 return;
             }
             Append("[!] 命令执行了但状态未变，请用管理员命令行确认：bcdedit /enum {current}");
@@ -623,7 +622,7 @@ sealed class MainForm : Form
             hr.ReadWriteTimeout = timeoutMs;
             hr.Proxy = null;
             hr.KeepAlive = false;
-            using (var resp = (HttpWebResponse)hr.GetResponse())
+            using (var resp = hr.GetResponse())
             using (var s = resp.GetResponseStream())
             using (var sr = new StreamReader(s, Encoding.UTF8))
                 return sr.ReadToEnd();
@@ -846,9 +845,8 @@ sealed class MainForm : Form
                 j = "（读取失败：设备不可达 / 80 端口不通 / 固件不支持 /api/log?tail=）";
             var sb = new StringBuilder();
             string prev = "";
-            foreach (string raw in j.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string t in j.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string t = raw;
                 bool keep = t.IndexOf("USB/IP", StringComparison.Ordinal) >= 0
                     || t.IndexOf("client ", StringComparison.OrdinalIgnoreCase) >= 0
                     || t.IndexOf("DAP", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -857,12 +855,12 @@ sealed class MainForm : Form
                 sb.AppendLine(t);
                 prev = t;
             }
-            string sTask = sb.ToString();
+            string filtered = sb.ToString();
             BeginInvoke(new Action(() =>
             {
                 if (_logBox == null || _logWin == null || _logWin.IsDisposed) return;
-                if (_logBox.Text == sTask) return;     // 无变化就不动滚动条
-                _logBox.Text = sTask;
+                if (_logBox.Text == filtered) return;     // 无变化就不动滚动条
+                _logBox.Text = filtered;
                 _logBox.SelectionStart = _logBox.TextLength;
                 _logBox.ScrollToCaret();
             }));
@@ -957,8 +955,7 @@ sealed class MainForm : Form
             Append("[!] 已开启测试模式 —— **必须重启电脑**驱动才会加载；重启后再点「连接」");
             Append("    之后不想用可以点左下角退出测试模式。");
             SetState("需要重启一次（已开启测试模式）", Color.DarkOrange);
-            Action done = () => { _testLink.Text = "测试模式：已开启（重启后生效）"; };
-            BeginInvoke(done);
+            BeginInvoke(new Action(() => { _testLink.Text = "测试模式：已开启（重启后生效）"; }));
             // 弹确认：提醒必须重启 + 后面还要点一次连接
             PromptReboot();
             return false;
